@@ -1,0 +1,16 @@
+namespace Desktop.Browser;
+public sealed class BrowserSession
+{
+    public const string DefaultHomeUrl="https://info.galvaza.biz/";
+    /// <summary>
+    /// Ids are 32 hex digits with no dashes, generated fresh for each new instance.
+    /// </summary>
+    public string Id { get; set; }=Guid.NewGuid().ToString("N");
+    public string Name { get; set; }="New session";
+    /// <summary>
+    /// Holds the same value as DefaultHomeUrl, so changing one does not change the other.
+    /// </summary>
+    public string HomeUrl { get; set; }="https://info.galvaza.biz/";
+    public string ProfileFolderName { get; set; }=string.Empty;
+    public DateTime CreatedUtc { get; set; }=DateTime.UtcNow; public ICollection<BrowserFavorite> Favorites { get; set; }=[];
+}
