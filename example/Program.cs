@@ -32,7 +32,7 @@ internal static class Program
             new AiModelCatalogService(),
             new AiTaskQueueService());
 
-        var window = new Form { Text = "Desktop", IsMdiContainer = true, WindowState = FormWindowState.Maximized };
+        var window = new Form { Text = "Desktop", IsMdiContainer = true, Size = new Size(1280, 800), WindowState = FormWindowState.Maximized };
         var menu = new MenuStrip();
         menu.Items.Add(BrowserWorkspaceNavigation.CreateMenuItem(window, service, analysisCallback));
         var toolbar = new ToolStrip();

@@ -22,7 +22,10 @@ public sealed class BrowserDocumentForm : Form
     private readonly CancellationTokenSource _lifetime = new();
     private readonly CancellationToken _cancellationToken;
     private readonly WebView2 _webView = new() { Dock = DockStyle.Fill };
-    private readonly ToolStripTextBox _address = new() { AutoSize = false, Width = 520 };
+    /// <summary>
+    /// A plain box in its own row rather than a ToolStripTextBox, which Mono lays out with no width.
+    /// </summary>
+    private readonly TextBox _address = new() { Dock = DockStyle.Fill };
     private readonly Label _status = new() { AutoSize = true, Text = "Loading session…" };
     private string? _homeUrl;
     /// <summary>
@@ -54,7 +57,6 @@ public sealed class BrowserDocumentForm : Form
         toolStrip.Items.Add("Forward", null, (_, _) => { if (_webView.CanGoForward) { _webView.GoForward(); } });
         toolStrip.Items.Add("Reload", null, (_, _) => _webView.CoreWebView2?.Reload());
         toolStrip.Items.Add("Home", null, (_, _) => { if (_homeUrl is not null) { NavigateTo(_homeUrl); } });
-        toolStrip.Items.Add(_address);
         toolStrip.Items.Add("Go", null, (_, _) => NavigateTo(_address.Text));
         toolStrip.Items.Add("Add favorite", null, async (_, _) => await AddFavoriteAsync());
         toolStrip.Items.Add("Privacy details", null, (_, _) =>
@@ -70,13 +72,15 @@ public sealed class BrowserDocumentForm : Form
         // The host adds its own items after the browser's, to the same toolbar.
         toolbarCustomizer?.Invoke(toolStrip, this);
 
-        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4 };
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         layout.Controls.Add(toolStrip, 0, 0);
-        layout.Controls.Add(_webView, 0, 1);
-        layout.Controls.Add(_status, 0, 2);
+        layout.Controls.Add(_address, 0, 1);
+        layout.Controls.Add(_webView, 0, 2);
+        layout.Controls.Add(_status, 0, 3);
         Controls.Add(layout);
         Load += async (_, _) => await InitializeAsync();
         FormClosed += (_, _) => _lifetime.Cancel();

@@ -18,7 +18,7 @@ namespace Microsoft.Web.WebView2.WinForms
     /// </summary>
     public class WebView2 : Control
     {
-        private readonly TextBox _page = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        private readonly TextBox _page = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         private Task? _initialization;
         private CoreWebView2? _coreWebView2;
         private Uri? _source;
@@ -62,6 +62,16 @@ namespace Microsoft.Web.WebView2.WinForms
 
         /// <summary>Call on the UI thread: navigations continue on its synchronization context, so every event is raised there.</summary>
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null) => _initialization ??= InitializeAsync(environment);
+
+        /// <summary>
+        /// Mono does not dock a plain Control's child again after the control is resized, so the page box
+        /// is sized here.
+        /// </summary>
+        protected override void OnSizeChanged(EventArgs e)
+        {
+            base.OnSizeChanged(e);
+            _page.Bounds = ClientRectangle;
+        }
 
         protected override void Dispose(bool disposing)
         {
