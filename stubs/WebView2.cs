@@ -21,7 +21,6 @@ namespace Microsoft.Web.WebView2.WinForms
         private readonly TextBox _page = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         private Task? _initialization;
         private CoreWebView2? _coreWebView2;
-        private Uri? _source;
 
         public WebView2()
         {
@@ -30,25 +29,11 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
 
-        public event EventHandler<CoreWebView2InitializationCompletedEventArgs>? CoreWebView2InitializationCompleted;
-
         /// <summary>Null until <see cref="EnsureCoreWebView2Async"/> has completed, as with the real control.</summary>
         public CoreWebView2 CoreWebView2 => _coreWebView2!;
 
-        /// <summary>
-        /// The current page; setting it navigates, or, before initialization, is remembered and navigated to
-        /// once the core exists.
-        /// </summary>
-        public Uri Source
-        {
-            get => _coreWebView2 is { Source: not "about:blank" } core ? new Uri(core.Source) : _source!;
-            set
-            {
-                ArgumentNullException.ThrowIfNull(value);
-                _source = value;
-                _coreWebView2?.Navigate(value.AbsoluteUri);
-            }
-        }
+        /// <summary>The current page, null before the first navigation.</summary>
+        public Uri Source => _coreWebView2 is { Source: not "about:blank" } core ? new Uri(core.Source) : null!;
 
         public bool CanGoBack => _coreWebView2?.CanGoBack ?? false;
 
@@ -84,23 +69,8 @@ namespace Microsoft.Web.WebView2.WinForms
 
         private async Task InitializeAsync(CoreWebView2Environment? environment)
         {
-            CoreWebView2 core;
-            try
-            {
-                environment ??= await CoreWebView2Environment.CreateAsync();
-                core = new CoreWebView2(environment, text => _page.Text = text, args => NavigationCompleted?.Invoke(this, args));
-            }
-            catch (Exception ex)
-            {
-                CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(ex));
-                throw;
-            }
-            _coreWebView2 = core;
-            CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(null));
-            if (_source != null)
-            {
-                core.Navigate(_source.AbsoluteUri);
-            }
+            environment ??= await CoreWebView2Environment.CreateAsync();
+            _coreWebView2 = new CoreWebView2(environment, text => _page.Text = text, args => NavigationCompleted?.Invoke(this, args));
         }
     }
 }
@@ -552,8 +522,6 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
-        public void RemoveHeader(string name) => _headers.RemoveAll(h => IsNamed(h, name));
-
         public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => _headers.ToList().GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -598,19 +566,6 @@ namespace Microsoft.Web.WebView2.Core
         public ulong NavigationId { get; }
 
         public CoreWebView2WebErrorStatus WebErrorStatus { get; }
-    }
-
-    public class CoreWebView2InitializationCompletedEventArgs : EventArgs
-    {
-        internal CoreWebView2InitializationCompletedEventArgs(Exception? initializationException)
-        {
-            InitializationException = initializationException!;
-        }
-
-        public bool IsSuccess => InitializationException == null;
-
-        /// <summary>Null when <see cref="IsSuccess"/>.</summary>
-        public Exception InitializationException { get; }
     }
 
     public class CoreWebView2CookieManager
