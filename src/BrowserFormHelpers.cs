@@ -45,7 +45,9 @@ internal static class BrowserFormHelpers
             // that bind from sorting again.
             if (!state.ApplyingSort && state.PropertyName is not null)
             {
-                ApplySort(grid, state, false);
+                // Mono drops a DataSource set while DataBindingComplete is still being raised, so
+                // the re-sort runs after the event.
+                grid.BeginInvoke(new Action(() => ApplySort(grid, state, false)));
             }
         };
         grid.ColumnHeaderMouseClick += (_,args)=>

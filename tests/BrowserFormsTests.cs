@@ -118,6 +118,10 @@ public sealed class BrowserFormsTests
             Assert.Equal(expected, Names());
             Assert.Equal("Gamma", ((BrowserSessionSummary)grid.CurrentRow!.DataBoundItem).Name);
         }
+
+        Click(form, "Save selected");
+        PumpUntil(() => Status(form).Text == "Session saved.");
+        PumpUntil(() => Names().SequenceEqual(["Gamma", "beta", "Alpha"]), 5);
     }
 
     [Fact]
