@@ -46,8 +46,9 @@ internal static class BrowserFormHelpers
             if (!state.ApplyingSort && state.PropertyName is not null)
             {
                 // Mono drops a DataSource set while DataBindingComplete is still being raised, so
-                // the re-sort runs after the event.
-                grid.BeginInvoke(new Action(() => ApplySort(grid, state, false)));
+                // the re-sort runs after the event. The bind makes the first row current, so another
+                // current row was chosen in between, such as a new session's, and stays current.
+                grid.BeginInvoke(new Action(() => ApplySort(grid, state, grid.CurrentRow?.Index > 0)));
             }
         };
         grid.ColumnHeaderMouseClick += (_,args)=>

@@ -78,10 +78,10 @@ public sealed class BrowserSessionsDocumentForm : Form
     private async Task RefreshAsync() { try { _grid.DataSource = await _service.GetSessionsAsync(_cancellationToken); _status.Text = $"{_grid.Rows.Count} sessions"; } catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { } catch (Exception ex) { Report(ex, "Loading browser sessions"); } }
     private void SelectCurrentRow() { if (_grid.CurrentRow?.DataBoundItem is BrowserSessionSummary s) { _selectedId=s.Id; _name.Text=s.Name; _home.Text=s.HomeUrl; } }
     /// <summary>
-    /// The new session's id is stored before refreshing so Save and Open act on it without a
-    /// reselect.
+    /// The new session's row is made current after refreshing, as the rebind selects the first row,
+    /// so Save and Open act on it without a reselect.
     /// </summary>
-    private async Task CreateAsync() { try { _selectedId=(await _service.CreateSessionAsync(_name.Text,_home.Text,_cancellationToken)).Id; await RefreshAsync(); _status.Text="Session created."; } catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { } catch (Exception ex) { Report(ex,"Creating browser session"); } }
+    private async Task CreateAsync() { try { var id=(await _service.CreateSessionAsync(_name.Text,_home.Text,_cancellationToken)).Id; await RefreshAsync(); var row=_grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r=>((BrowserSessionSummary)r.DataBoundItem).Id==id); if (row is not null) { _grid.CurrentCell=row.Cells[0]; } _status.Text="Session created."; } catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { } catch (Exception ex) { Report(ex,"Creating browser session"); } }
     private async Task SaveAsync() { if (_selectedId is null) { _status.Text="Select a session first."; return; } try { await _service.UpdateSessionAsync(_selectedId,_name.Text,_home.Text,_cancellationToken); await RefreshAsync(); _status.Text="Session saved."; } catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { } catch (Exception ex) { Report(ex,"Saving browser session"); } }
     /// <summary>
     /// The confirm box is cleared after each delete so every removal needs a new check.

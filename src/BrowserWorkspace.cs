@@ -143,8 +143,8 @@ public static class BrowserWorkspace
             return;
         }
 
-        // When no reporter is supplied, errors go to the active form, which throws if no form is
-        // active.
+        // When no reporter is supplied, errors go to the active form, or only to the log when no
+        // form is active.
         var child = new BrowserDocumentForm(service, sessionId, url, exceptionReporter ?? ShowException, analysisCallback, toolbarCustomizer)
         {
             MdiParent = mdiOwner
@@ -378,18 +378,19 @@ public static class BrowserWorkspace
     private static void ShowException(Exception exception, string action)
     {
         // This overload serves as the default reporter delegate and depends on Form.ActiveForm,
-        // which is null when the application is not in the foreground.
-        ShowException(Form.ActiveForm ?? throw new InvalidOperationException("No active form is available to display the browser error."), exception, action);
+        // which is null when the application is not in the foreground; then the failure is only
+        // logged.
+        ShowException(Form.ActiveForm, exception, action);
     }
 
-    private static void ShowException(Form owner, Exception exception, string action)
+    private static void ShowException(Form? owner, Exception exception, string action)
     {
         // Logging happens before the disposal check, so failures are recorded even when no error
         // window can be shown.
         Log.Error(exception, "Browser action {Action} failed", action);
-        // A disposed or closing owner cannot parent the error document, so the failure stays only
-        // in the log.
-        if (owner.IsDisposed || owner.Disposing)
+        // A missing, disposed or closing owner cannot parent the error document, so the failure
+        // stays only in the log.
+        if (owner is null || owner.IsDisposed || owner.Disposing)
         {
             return;
         }

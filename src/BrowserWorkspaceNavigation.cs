@@ -40,15 +40,15 @@ public static class BrowserWorkspaceNavigation
         return menu;
     }
 
-    public static ToolStripDropDownButton CreateToolbarButton(
+    public static ToolStripSplitButton CreateToolbarButton(
         Form owner,
         BrowserSessionService service,
         Func<BrowserPrivacyReportInput, CancellationToken, Task<string>>? analysisCallback = null)
     {
-        var button = new ToolStripDropDownButton("Browser");
-        // A ToolStripDropDownButton also raises Click when its own body is pressed, so this opens
+        var button = new ToolStripSplitButton("Browser");
+        // A ToolStripSplitButton raises ButtonClick only when its own body is pressed, so this opens
         // the default browser directly while the arrow still shows the three choices.
-        button.Click += async (_, _) => await BrowserWorkspace.RunAsync(
+        button.ButtonClick += async (_, _) => await BrowserWorkspace.RunAsync(
             owner,
             "Open default browser",
             () => BrowserWorkspace.OpenDefaultBrowserAsync(

@@ -36,8 +36,13 @@ public sealed class BrowserFormsTests
         BrowserWorkspaceNavigation.CreateMenuItem(workspace.Window, service).DropDownItems[0].PerformClick();
         var browser = workspace.Child<BrowserDocumentForm>();
         browser.WindowState = FormWindowState.Minimized;
+        var button = BrowserWorkspaceNavigation.CreateToolbarButton(workspace.Window, service);
 
-        BrowserWorkspaceNavigation.CreateToolbarButton(workspace.Window, service).PerformClick();
+        // The press that opens the drop-down leaves the browser alone; only the body click opens it.
+        button.PerformClick();
+        Application.DoEvents();
+        Assert.Equal(FormWindowState.Minimized, browser.WindowState);
+        button.PerformButtonClick();
 
         PumpUntil(() => browser.WindowState == FormWindowState.Normal);
         Assert.Single(workspace.Window.MdiChildren.OfType<BrowserDocumentForm>());
@@ -64,15 +69,22 @@ public sealed class BrowserFormsTests
     public void Manage_sessions_creates_saves_opens_and_deletes_only_when_confirmed()
     {
         var service = CreateService();
+        var home = service.CreateSessionAsync("Home", NewsPage).GetAwaiter().GetResult();
         _ = LocalWebServer.Shared;
+        var events = new Events();
+        Log.Logger = new LoggerConfiguration().WriteTo.Sink(events).CreateLogger();
         using var workspace = new Workspace();
         BrowserWorkspaceNavigation.CreateMenuItem(workspace.Window, service).DropDownItems[1].PerformClick();
         var form = workspace.Child<BrowserSessionsDocumentForm>();
         var grid = Find<DataGridView>(form);
-        PumpUntil(() => Status(form).Text == "0 sessions");
+        PumpUntil(() => Status(form).Text == "1 sessions");
 
+        Box(form, "Session name").Text = "";
         Click(form, "New");
         PumpUntil(() => Status(form).Text.StartsWith("Creating browser session failed: Enter a session name"));
+        // The form's entry and the default reporter's, which has no active form to show it in.
+        Assert.Equal(2, events.Count);
+        Log.Logger = Logger.None;
         Box(form, "Session name").Text = "Work";
         Box(form, "https://example.com/").Text = NewsPage;
         Click(form, "New");
@@ -80,19 +92,20 @@ public sealed class BrowserFormsTests
         Box(form, "Session name").Text = "Office";
         Click(form, "Save selected");
         PumpUntil(() => Status(form).Text == "Session saved.");
-        Assert.Equal("Office", Assert.Single(Wait(service.GetSessionsAsync())).Name);
+        var office = Wait(service.GetSessionsAsync()).Single(session => session.Id != home.Id);
+        Assert.Equal("Office", office.Name);
 
-        Select(grid, _ => true);
+        Select(grid, row => ((BrowserSessionSummary)row.DataBoundItem).Id == office.Id);
         Click(form, "Open browser");
-        Assert.Equal(Wait(service.GetSessionsAsync())[0].Id, workspace.Child<BrowserDocumentForm>().SessionId);
+        Assert.Equal(office.Id, workspace.Child<BrowserDocumentForm>().SessionId);
 
         Click(form, "Delete selected");
         Assert.Equal("Check Confirm delete before removing a session.", Status(form).Text);
-        Assert.Single(Wait(service.GetSessionsAsync()));
+        Assert.Equal(2, Wait(service.GetSessionsAsync()).Count);
         Find<CheckBox>(form).Checked = true;
         Click(form, "Delete selected");
-        PumpUntil(() => grid.Rows.Count == 0);
-        Assert.Empty(Wait(service.GetSessionsAsync()));
+        PumpUntil(() => grid.Rows.Count == 1);
+        Assert.Equal(home.Id, Assert.Single(Wait(service.GetSessionsAsync())).Id);
     }
 
     [Fact]
@@ -122,6 +135,11 @@ public sealed class BrowserFormsTests
         Click(form, "Save selected");
         PumpUntil(() => Status(form).Text == "Session saved.");
         PumpUntil(() => Names().SequenceEqual(["Gamma", "beta", "Alpha"]), 5);
+
+        Box(form, "Session name").Text = "Delta";
+        Click(form, "New");
+        PumpUntil(() => Names().SequenceEqual(["Gamma", "Delta", "beta", "Alpha"]), 5);
+        Assert.Equal("Delta", ((BrowserSessionSummary)grid.CurrentRow!.DataBoundItem).Name);
     }
 
     [Fact]
