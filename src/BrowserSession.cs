@@ -7,10 +7,7 @@ public sealed class BrowserSession
     /// </summary>
     public string Id { get; set; }=Guid.NewGuid().ToString("N");
     public string Name { get; set; }="New session";
-    /// <summary>
-    /// Holds the same value as DefaultHomeUrl, so changing one does not change the other.
-    /// </summary>
-    public string HomeUrl { get; set; }="https://info.galvaza.biz/";
+    public string HomeUrl { get; set; }=DefaultHomeUrl;
     public string ProfileFolderName { get; set; }=string.Empty;
     public DateTime CreatedUtc { get; set; }=DateTime.UtcNow; public ICollection<BrowserFavorite> Favorites { get; set; }=[];
 }
